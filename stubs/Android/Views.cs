@@ -34,9 +34,7 @@ namespace Android.Views
         // An element's name is the widget class; android:id="@+id/x" is the app's Resource.Id.x.
         public View Inflate(int resource, ViewGroup root, bool attachToRoot)
         {
-            View view = Build(Res.Xml("layout", "Layout", resource));
-            if (attachToRoot) root.Children.Add(view);
-            return view;
+            return Build(Res.Xml("layout", "Layout", resource));
         }
 
         View Build(XElement element)
