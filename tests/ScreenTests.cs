@@ -176,13 +176,15 @@ public class ScreenTests
         Work(111);
         for (int e = 1; e <= 3; e++) Mark(111, e, 1);
         for (int i = 1; i <= 3; i++) Enter(111, i, 1);
-        Assert.Contains("menu: \ntxtSearch: \nlistAttendance:\n  0: E1 | Anil | GP1 | Present\n", Run("MarkAttendanceActivity", 111)[0]);
-        Assert.Contains("Attendance has already been marked for this date and can not be changed.", Run("MarkAttendanceActivity", 111)[0]);
-        Assert.Contains("menu: \n", Run("ProductionEntryActivity", 111)[0]);
-        Assert.Contains("Production Status has already been submitted for this date and can not be changed.", Run("ProductionEntryActivity", 111)[0]);
+        string attendance = Run("MarkAttendanceActivity", 111)[0], production = Run("ProductionEntryActivity", 111)[0];
+        Assert.Contains("menu: \ntxtSearch: \nlistAttendance:\n  0: E1 | Anil | GP1 | Present\n", attendance);
+        Assert.Contains("Attendance has already been marked for this date and can not be changed.", attendance);
+        Assert.Contains("menu: \n", production);
+        Assert.Contains("Production Status has already been submitted for this date and can not be changed.", production);
 
         Sql("UPDATE EmpAttendance SET IsVerified = 1 WHERE WorkNameId = 111");
-        string attendance = Run("MarkAttendanceActivity", 111)[0], production = Run("ProductionEntryActivity", 111)[0];
+        attendance = Run("MarkAttendanceActivity", 111)[0];
+        production = Run("ProductionEntryActivity", 111)[0];
         Assert.Contains("Attendance has already been verified for this date and can not be changed.", attendance);
         Assert.DoesNotContain("already been marked", attendance);
         Assert.Contains("menu: \n", production);
