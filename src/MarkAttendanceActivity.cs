@@ -192,6 +192,7 @@ namespace IxteDex
             }
             else
             {
+                attendance = new List<Class_Attendance>();
                 return false;
             }
         }
@@ -343,7 +344,7 @@ namespace IxteDex
                 {
                     if (trans != null)
                     {
-                        trans.Rollback();
+                        try { trans.Rollback(); } catch { } // a broken connection has lost the transaction already
                     }
                     msg = "Error:- " + ex.Message;
                     alertDialog.SetTitle("Exception");

@@ -200,6 +200,10 @@ namespace IxteDex
                         cmd.ExecuteNonQuery();
                         msg = (string)cmd.Parameters["@msg"].Value;
                         x++;
+                        if (!msg.Trim().Equals("s"))
+                        {
+                            break;
+                        }
                     }
                     if (msg.Trim().Equals("s"))
                     {
@@ -241,7 +245,7 @@ namespace IxteDex
                 }
                 catch (Exception ex)
                 {
-                    trans?.Rollback();
+                    try { trans?.Rollback(); } catch { } // a broken connection has lost the transaction already
                     msg = "Error:- " + ex.Message;
                     alertDialog.SetTitle("Exception");
                     alertDialog.SetMessage(msg);

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using GPSLibrary_Android;
 using MySqlConnector;
 using Xunit;
@@ -66,6 +67,12 @@ public class ScreenTests
         Assert.Contains("menu: action_getemployee action_save\n", screen);
         Assert.Contains("0: E1 | Anil | GP1 | \n", screen);
         Assert.Contains("2: E3 | Ravi | GP3 | Absent\n", screen);
+
+        // A work with no employees shows none, not the last work's, and its search finds none.
+        Sql("DELETE FROM Employee WHERE WorkNameId = 114");
+        string[] empty = Run("MarkAttendanceActivity", 114, "type txtSearch a");
+        Assert.EndsWith("txtSearch: \nlistAttendance:\n", empty[0]);
+        Assert.EndsWith("txtSearch: a\nlistAttendance:\n", empty[1]);
     }
 
     [Fact]
@@ -212,5 +219,64 @@ public class ScreenTests
             (Action)(() => Mark(113, 3, 2)), "menu action_save", "press YES");
         Assert.Contains("dialog: Failed\n  Error:- Attendance of this employee has already been marked for this date.", screens[6]);
         Assert.Equal("1133:2:5", Sql("SELECT GROUP_CONCAT(EmployeeId, ':', AttStatusId, ':', UserId) FROM EmpAttendance WHERE WorkNameId = 113"));
+
+        // A refused item fails the whole submit, though the items after it pass.
+        Action verifiedMeanwhile = () => Sql($"INSERT INTO SubLineItemWorkStatus (SubLineItemId, WorkDate, WorkDoneQty, UserId, VerifiedBy) VALUES (1131, '{Day}', 4, 5, 9) ON DUPLICATE KEY UPDATE VerifiedBy = 9");
+        string stored = "SELECT GROUP_CONCAT(SubLineItemId, ':', COALESCE(VerifiedBy, '') ORDER BY SubLineItemId) FROM SubLineItemWorkStatus WHERE SubLineItemId DIV 10 = 113";
+        screens = Run("ProductionEntryActivity", 113, "edit listProduction 0 txtWorkDoneQty 5", "edit listProduction 2 txtWorkDoneQty 8", verifiedMeanwhile, "menu action_submit", "press YES");
+        Assert.Contains("dialog: Failed\n  Error:- Production Status has already been verified for this date.", screens[4]);
+        Assert.Equal("1131:9", Sql(stored));
+
+        Sql("UPDATE SubLineItemWorkStatus SET VerifiedBy = NULL WHERE SubLineItemId = 1131");
+        Enter(113, 3, 8);
+        screens = Run("VerifyProductionActivity", 113, verifiedMeanwhile, "menu action_submit", "press YES");
+        Assert.Contains("dialog: Failed\n  Error:- Production Status has already been verified for this date.", screens[2]);
+        Assert.Equal("1131:9,1133:", Sql(stored));
+    }
+
+    [Fact]
+    public void BrokenConnection_ShowsTheExceptionAndStoresNothing()
+    {
+        Work(115);
+        string[] screens = Run("MarkAttendanceActivity", 115, "tap listAttendance 0", "pick Present", "menu action_save",
+            BreakWhileWaiting($"INSERT INTO EmpAttendance VALUES (1151, '{Day}', 115, 2, 5, 0)", "Ins_EmpAttendance"), "press YES");
+        Assert.Contains("dialog: Exception\n  Error:- ", screens[4]);
+        Assert.DoesNotContain("Please wait...", screens[4]);
+        Assert.Equal("0", Sql("SELECT COUNT(*) FROM EmpAttendance WHERE WorkNameId = 115"));
+
+        screens = Run("ProductionEntryActivity", 115, "edit listProduction 0 txtWorkDoneQty 5", "menu action_submit",
+            BreakWhileWaiting($"INSERT INTO SubLineItemWorkStatus (SubLineItemId, WorkDate, WorkDoneQty, UserId) VALUES (1151, '{Day}', 4, 5)", "InsUpdt_SubLineItemWorkStatus"), "press YES");
+        Assert.Contains("dialog: Exception\n  Error:- ", screens[3]);
+        Assert.DoesNotContain("Please wait...", screens[3]);
+        Assert.Equal("0", Sql("SELECT COUNT(*) FROM SubLineItemWorkStatus WHERE SubLineItemId DIV 10 = 115"));
+
+        Enter(115, 1, 4);
+        screens = Run("VerifyProductionActivity", 115, "menu action_submit",
+            BreakWhileWaiting("UPDATE SubLineItemWorkStatus SET Remarks = 'held' WHERE SubLineItemId = 1151", "Verify_WorkStatus"), "press YES");
+        Assert.Contains("dialog: Exception\n  Error:- ", screens[2]);
+        Assert.DoesNotContain("Please wait...", screens[2]);
+        Assert.Equal("0", Sql("SELECT COUNT(VerifiedBy) FROM SubLineItemWorkStatus WHERE SubLineItemId DIV 10 = 115"));
+    }
+
+    // Somebody else holds the row that the screen writes, and the screen's connection breaks while it waits for it.
+    static Action BreakWhileWaiting(string hold, string procedure) => () =>
+    {
+        MySqlConnection holder = new MySqlConnection(ClassGPS.ConnnectionString);
+        holder.Open();
+        new MySqlCommand("START TRANSACTION; " + hold, holder).ExecuteNonQuery();
+        Task.Run(() =>
+        {
+            string id;
+            while ((id = Root($"SELECT ID FROM information_schema.PROCESSLIST WHERE INFO LIKE 'CALL {procedure}%'")) == "") Thread.Sleep(50);
+            Root("KILL " + id);
+            holder.Dispose();
+        });
+    };
+
+    // The procedure runs as its definer, so only the database's root, as db/setup uses it, sees and ends its connection.
+    static string Root(string sql)
+    {
+        using Process mariadb = Process.Start(new ProcessStartInfo("mariadb", new[] { "-N", "-e", sql }) { RedirectStandardOutput = true });
+        return mariadb.StandardOutput.ReadToEnd().Trim();
     }
 }
