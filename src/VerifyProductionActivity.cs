@@ -134,7 +134,6 @@ namespace IxteDex
             var builderM = new Android.App.AlertDialog.Builder(this);
             var alertDialog = builderM.Create();
             alertDialog.SetIcon(Resource.Drawable.Question);
-            var actionresult = string.Empty;
             switch (item.ItemId)
             {
                 case Resource.Id.action_save:
@@ -182,8 +181,6 @@ namespace IxteDex
                     SqlCommand cmd = new SqlCommand("Verify_WorkStatus", conn);
                     cmd.CommandType = System.Data.CommandType.StoredProcedure;
                     cmd.Transaction = trans;
-                    ViewGroup vwg = listProduction;
-                    int x = 0;
                     foreach (Class_Production PO in production)
                     {
                         cmd.Parameters.Clear();
@@ -199,7 +196,6 @@ namespace IxteDex
                         cmd.Parameters["@msg"].Direction = System.Data.ParameterDirection.Output;
                         cmd.ExecuteNonQuery();
                         msg = (string)cmd.Parameters["@msg"].Value;
-                        x++;
                         if (!msg.Trim().Equals("s"))
                         {
                             break;
