@@ -136,8 +136,8 @@ namespace IxteDex
                     });
                 }
                 production = list.ToList<Class_Production>();
-                ProductionAdapter adapterMachinery = new ProductionAdapter(production);
-                listProduction.Adapter = adapterMachinery;
+                ProductionAdapter adapter = new ProductionAdapter(production);
+                listProduction.Adapter = adapter;
 
                 if (cntsubmitted_pro == dtSubLines.Rows.Count)
                 {
