@@ -171,7 +171,7 @@ namespace IxteDex
                         isVerify = false
                     });
                 }
-                attendance = temp.ToList();
+                attendance = temp;
 
                 if (cntsubmitted == dtEmployees.Rows.Count)
                 {

@@ -135,7 +135,7 @@ namespace IxteDex
                         isVerify = false
                     });
                 }
-                production = list.ToList<Class_Production>();
+                production = list;
                 ProductionAdapter adapter = new ProductionAdapter(production);
                 listProduction.Adapter = adapter;
 

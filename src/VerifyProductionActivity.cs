@@ -106,7 +106,7 @@ namespace IxteDex
                         isVerify = true
                     });
                 }
-                production = list.ToList<Class_Production>();
+                production = list;
                 ProductionAdapter adapter = new ProductionAdapter(production);
                 listProduction.Adapter = adapter;
                 return true;
